@@ -73,7 +73,7 @@ namespace Ixvera.IFace.Dmmimaintenance
             // method Module Id
             ByteMarshaller.Encode(stream.Writer, mModuleId, mConnectionHandler);
             // method id
-            IntMarshaller.Encode(stream.Writer, (int)FunctionID.MAINTENANCECLIENT_ENGINECONNECTIONCHANGED, mConnectionHandler);
+            IntMarshaller.Encode(stream.Writer, (int)FunctionID.MAINTENANCECLIENT_ENGINE_CONNECTION_CHANGED, mConnectionHandler);
             BoolMarshaller.Encode(stream.Writer, connected, mConnectionHandler);
             // send
             ByteStream response = mConnectionHandler.Send(stream, true);
