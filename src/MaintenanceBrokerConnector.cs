@@ -54,7 +54,7 @@ namespace Ixvera.IFace.Dmmimaintenance
 
             IntMarshaller.Encode(stream.Writer, 0, ch);
             ByteMarshaller.Encode(stream.Writer, 0, ch);
-            IntMarshaller.Encode(stream.Writer, 0, ch);
+            IntMarshaller.Encode(stream.Writer, (int)FunctionID.MAINTENANCEBROKER__CONNECT, ch);
 
             // Blocks until the reply arrives; the reply must be read in the order the stub wrote
             // it: broker id first, then version.
