@@ -33,7 +33,7 @@ namespace Ixvera.IFace.Dmmimaintenance {
 		/// </summary>
 		public ByteStream Receive(ByteStream data, ConnectionHandler ch) {
 			ByteStream outputStream = null;
-			var streamMID = ByteMarshaller.Decode(data.Reader, ch);
+			ByteMarshaller.Decode(data.Reader, ch);
 			var functionID = (FunctionID)IntMarshaller.Decode(data.Reader, ch);
 			switch (functionID) {
 				case FunctionID.MAINTENANCECLIENT__REMOVE_REF: {
@@ -52,9 +52,8 @@ namespace Ixvera.IFace.Dmmimaintenance {
 					ch.Free(data);
 
 					Instance.EngineConnectionChanged(connected);
-					const int possibleException = 0;
 					// A zero-length reply means no exception was raised.
-					outputStream = ch.Allocate(possibleException);
+					outputStream = ch.Allocate(0);
 					break;
 				}
 				default:
